@@ -18,6 +18,23 @@ using System.Windows.Media.Imaging;
 // One-click Windows desktop launcher and dashboard. It owns the CLI host;
 // WPF is a client of the existing local CLI.
 partial class WelvemexDesktop : Window {
+  // The preview's self-test: every check, with snapshots into the evidence folder; a failed check
+  // is written to desktop-ui-error.txt there. It quits either way.
+  void SelfTest() {
+    try {
+      Directory.CreateDirectory(evidence);
+      VerifyStatusFrames();
+      ShowHomePage(false); Snapshot("tasks.png");
+      ShowHomePage(true); Snapshot("sessions.png");
+      SelectSessionIndex(3);
+      VerifySessionAnalysisFixture();
+      VerifySessionTrackingFixture();
+    } catch (Exception exception) {
+      File.WriteAllText(Path.Combine(evidence, "desktop-ui-error.txt"), exception.ToString());
+    }
+    Quit();
+  }
+
   // Executes fixture analysis and history controls through the production
   // builders so consent invariants and repeated-render behaviour cannot drift.
   void VerifySessionAnalysisFixture() {

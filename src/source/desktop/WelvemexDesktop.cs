@@ -18,80 +18,25 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
 internal partial class WelvemexDesktop : Window {
-  private readonly JavaScriptSerializer json = new JavaScriptSerializer();
-  private readonly string root;
-  private string evidence, selected;
-  private readonly bool ja;
-  private Grid view;
-  private Grid taskSidebar, deliverySidebar;
-  private Border taskPage, deliveryPage;
-  private Border deliveryPolicyPanel, deliveryNextCard;
-  private ListBox tasks, deliveryPicker;
-  private RichTextBox body;
-  private Button connection, openWeb, navDelivery, navTasks;
-  private Button deliveryEmptySetup, deliveryStart;
-  private TextBlock title, state, notice, count, connectionText, empty;
-  private WrapPanel links;
   private Process host;
   private StreamWriter input;
-  private Forms.NotifyIcon tray;
-  private DispatcherTimer watchdog;
-  private Dictionary<string, object> status, fixture = new Dictionary<string, object>();
-  private string itemsSignature, detailSignature, web, quitId, requested;
-  private string handoffRequestId, handoffIdentity;
-  private Dictionary<string, object> selectedDetail = new Dictionary<string, object>();
-  private bool technicalExpanded, fullResultExpanded, allCriteriaExpanded, rendering;
-  private Dictionary<string, Button> pending = new Dictionary<string, Button>();
-  private DateTime received;
-  private bool exiting;
+  private string quitId;
+  private bool technicalExpanded, fullResultExpanded, allCriteriaExpanded;
   private Window settings;
   private TabControl settingsTabs;
   private int settingsTabIndex;
-  private TextBlock codexHookInfo, claudeHookInfo, deliveryInfo;
-  private TextBlock deliveryActionMessage;
-  private StackPanel deliveryPlan, deliveryActivity, deliveryEvidence;
-  private StackPanel actionAssociationGroup;
-  private TextBlock actionAssociationLabel, actionDeadlineLabel;
-  private DockPanel actionDeadlineGroup;
-  private Button actionAssociationChange, actionDeadlineReview;
-  private Dictionary<string, object> actionSelection;
+  private TextBlock codexHookInfo, claudeHookInfo;
   private Window actionDialog;
   private TextBlock actionDialogMessage;
-  private string actionDialogIdentity, actionDialogRequest;
   private bool actionDialogBusy;
-  private List<Control> actionDialogControls;
-  private Dictionary<Control, bool> actionDialogEnabled;
-  private ComboBox deliveryCriterionPicker, deliveryPolicyPicker;
-  private Button deliveryPause, deliveryResume, deliveryReplan,
-    deliveryApprove, deliveryReject, deliveryStop, deliveryVerify,
-    deliveryPolicyApply;
-  private TextBlock deliveryCount, deliveryTitle, deliveryObjective;
-  private TextBlock deliveryState, deliveryVerification, deliveryNext;
-  private TextBlock deliveryNextLabel;
-  private TextBlock deliveryAttention, deliveryApproval, deliverySampleBanner;
-  private Expander deliveryTaskSettings;
-  private StackPanel deliveryHomeEmpty, deliveryOverview, deliveryVerifyPanel;
-  private bool deliveryPageSelected, themeLight;
-  private object[] deliveryRuns;
-  private string selectedDeliveryIdentity, deliveryListSignature;
-  private List<string> deliveryPendingManualCriteria;
-  private List<int> displayedSessionIndexes;
-  private bool refreshingDelivery;
-  private string policySelectionIdentity, lastShownPolicy, answerIdentity;
-  private bool refreshingPolicy;
-  private object[] sessionCandidates, conflicts;
-  private string enrollmentIdentity, autoContinueRequestId;
-  private string sessionDetailsIdentity;
+  private bool themeLight;
   private CheckBox sessionTracking;
-  private readonly Dictionary<string, EnrollmentDraft> enrollmentDrafts =
-    new Dictionary<string, EnrollmentDraft>();
   private StackPanel sessionEnrollment, sessionManagedFields;
   private TextBlock sessionTitle, sessionLocation, sessionCapability, sessionMessage;
   private TextBox sessionGoal, sessionCriteria, sessionMinutes, sessionAttempts;
-  private TextBox sessionFailures, deliveryAnswer;
+  private TextBox sessionFailures;
   private ComboBox sessionMode, sessionPolicy;
   private Button sessionSubmit, sessionAnalyze, sessionManualSubmit, sessionUnmonitor;
-  private Button deliveryAnswerSubmit;
   private TextBlock pluginSetupInfo, accountInfo, connectionInfo, codexInfo;
   private TextBlock claudeInfo, updateInfo, versionInfo;
   private TextBox address;
@@ -102,6 +47,7 @@ internal partial class WelvemexDesktop : Window {
   [DllImport("dwmapi.dll", PreserveSig = true)]
   private static extern int DwmSetWindowAttribute(IntPtr window, int attribute, ref int value, int size);
   private string L(string en, string jp) { return ja ? jp : en; }
+  private string Localize(string en, string jp) { return L(en, jp); }
   private static Dictionary<string,object> Obj(object value) {
     return value as Dictionary<string,object> ?? new Dictionary<string,object>();
   }
