@@ -10,7 +10,7 @@ internal partial class WelvemexDesktop : Window {
         if (settings != null) { if (firstTab) settingsTabs.SelectedIndex = 0; settings.Activate(); RefreshSettings(); return; }
         settings = new Window { Owner = this, Title = Localize("WELVEMEX settings", "WELVEMEX の設定"), Width = 560, Height = 560, WindowStartupLocation = WindowStartupLocation.CenterOwner, FontFamily = FontFamily, FontSize = 13, Resources = Resources };
         settings.SetResourceReference(Control.BackgroundProperty, "Background"); settings.SetResourceReference(Control.ForegroundProperty, "Ink");
-        settingsTabs = new TabControl { Margin = new Thickness(16) };
+        settingsTabs = new TabControl { Margin = new Thickness(16), Resources = view.Resources };
         settingsTabs.SetResourceReference(Control.BackgroundProperty, "Surface"); settingsTabs.SetResourceReference(Control.BorderBrushProperty, "Line");
         var account = SettingsTab(Localize("Account", "アカウント"));
         accountInfo = SettingText(account);
@@ -53,8 +53,9 @@ internal partial class WelvemexDesktop : Window {
     }
 
     private Button ActionButton(string text, RoutedEventHandler click) {
-        var button = new Button { Content = text, MinHeight = 32, Padding = new Thickness(16, 4, 16, 4), Margin = new Thickness(0, 0, 8, 16), HorizontalAlignment = HorizontalAlignment.Left };
-        button.SetResourceReference(Control.BackgroundProperty, "Control"); button.SetResourceReference(Control.ForegroundProperty, "Ink"); button.SetResourceReference(Control.BorderBrushProperty, "Line");
+        // The action dialog has no theme resources of its own, so the brushes are taken as they are now.
+        var button = new Button { Content = text, MinHeight = 32, Padding = new Thickness(16, 4, 16, 4), Margin = new Thickness(0, 0, 8, 16), HorizontalAlignment = HorizontalAlignment.Left,
+            Background = ResourceBrush("Control"), Foreground = ResourceBrush("Ink"), BorderBrush = ResourceBrush("Line") };
         button.Click += click;
         return button;
     }
