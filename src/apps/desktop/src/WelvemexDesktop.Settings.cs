@@ -62,6 +62,6 @@ internal partial class WelvemexDesktop : Window {
 
     private string HookObservation(string label, Dictionary<string, object> provider) {
         string state = S(provider, "state"), last = DeliveryTimeLabel(S(provider, "lastEventAt"));
-        return label + Localize(" hooks: ", " の hooks: ") + (state == "" ? Localize("No report yet", "まだ報告がありません") : StatusLabel(state)) + (last == "" ? "" : Localize(" · last reported ", " · 最終報告 ") + last);
+        return label + Localize(" hooks: ", " の hooks: ") + (state == "" ? Localize("No report yet", "まだ報告がありません") : HumanLabel(state)) + (last == "" ? "" : Localize(" · last reported ", " · 最終報告 ") + last);
     }
 }
