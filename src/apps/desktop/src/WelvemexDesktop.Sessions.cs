@@ -133,7 +133,8 @@ internal partial class WelvemexDesktop : Window {
         if (next != "") read.Add(Localize("Next action: ", "次の手順: ") + next);
         foreach (var source in Rows(Get(analysis, "basis")).Select(Obj).Where(item => S(item, "snippet") != ""))
             read.Add((S(source, "role") == "user" ? Localize("Your request", "あなたの依頼") : HumanLabel(S(source, "role"))) + ": “" + S(source, "snippet") + "”");
-        if (S(goal, "objective") != "") read.Add(Localize("Provider goal: ", "プロバイダーの目標: ") + ProviderGoalStatusLabel(S(goal, "status")) + (ProviderGoalTimeLabel(S(goal, "updatedAt")) == "" ? "" : " · " + ProviderGoalTimeLabel(S(goal, "updatedAt"))));
+        string goalTime = ProviderGoalTimeLabel(S(goal, "updatedAt"));
+        if (S(goal, "objective") != "") read.Add(Localize("Provider goal: ", "プロバイダーの目標: ") + ProviderGoalStatusLabel(S(goal, "status")) + (goalTime == "" ? "" : " · " + goalTime));
         Find<TextBlock>("SessionAnalysis").Text = read.Count > 0 ? String.Join("\n", read) : Localize("Nothing has been read from this conversation yet.", "この会話はまだ読み取っていません。");
         RefreshEnrollmentControls();
     }
