@@ -61,6 +61,7 @@ function check(condition, message) { if (!condition) throw new Error(message); }
 function enroll(message) {
   const session = findSession(message);
   check(!session.binding || !session.binding.taskId, 'This conversation is already supervised.');
+  if (message.mode !== 'managed') { session.binding = { mode: message.mode }; return; }
   const limits = message.limits || {};
   const taskId = 'stand-in-run-' + (++runCount);
   runs().push({

@@ -19,6 +19,7 @@ internal partial class WelvemexDesktop : Window {
         foreach (string[] label in new[] { new[] { "SessionModeCaption", L("Mode", "モード") }, new[] { "SessionGoalLabel", L("Goal", "目標") }, new[] { "SessionCriteriaLabel", L("Acceptance criteria, one a line", "成功条件（1 行に 1 件）") }, new[] { "SessionMinutesLabel", L("Minutes (1–1440)", "分（1～1440）") }, new[] { "SessionAttemptsLabel", L("Continuations (1–50)", "継続回数（1～50）") }, new[] { "SessionFailuresLabel", L("Failures (1–10)", "失敗回数（1～10）") }, new[] { "SessionPolicyLabel", L("Autonomy policy", "自律性の方針") } })
             Find<TextBlock>(label[0]).Text = label[1];
         sessionMode.Items.Add(new ComboBoxItem { Content = L("Supervise toward a goal", "目標に向けて管理"), Tag = "managed" });
+        sessionMode.Items.Add(new ComboBoxItem { Content = L("Monitor only", "監視のみ"), Tag = "monitor" });
         foreach (string[] o in new[] { new[] { "autonomous", L("Autonomous", "自律") }, new[] { "balanced", L("Balanced", "バランス") }, new[] { "strict", L("Strict", "厳格") } }) sessionPolicy.Items.Add(new ComboBoxItem { Content = o[1], Tag = o[0] });
         sessionTracking.Content = L("Auto-continue", "自動継続"); sessionSubmit.Content = L("Supervise with this goal", "この目標で管理"); sessionManualSubmit.Content = L("Start supervising", "管理を開始"); sessionUnmonitor.Content = L("Stop monitoring", "監視を終了");
         Find<Button>("OriginalSession").Content = L("Open original conversation ↗", "元の会話を開く ↗");

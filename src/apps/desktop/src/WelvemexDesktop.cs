@@ -135,6 +135,7 @@ internal partial class WelvemexDesktop : Window {
       input = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false)) { AutoFlush = true };
       StartStatusReader(process);
     } catch {
+      host = null;
       Disconnected(Localize("Could not start WELVEMEX. Reinstall or reconnect.", "WELVEMEX を開始できません。再インストールまたは再接続してください。"));
     }
   }

@@ -68,7 +68,7 @@ internal partial class WelvemexDesktop : Window {
         if (actionDialogIdentity != DeliveryIdentity(actionSelection)) {
             actionDialogMessage.Text = Localize("The selected conversation changed. Close and try again.", "選択した会話が変わりました。閉じて再試行してください。"); return;
         }
-        if (command != "session_action_refresh" && fixture == null) {
+        if (command != "session_action_refresh" && command != "session_deadline_decide" && fixture == null) {
             var association = Obj(Get(actionSelection, "actionAssociation"));
             if (!(Get(association, "canCorrect") is bool) || !(bool)Get(association, "canCorrect")) {
                 actionDialogMessage.Text = Localize("Sign in or reconnect, then reload before saving.", "ログインまたは再接続し、再読み込みしてください。"); return;

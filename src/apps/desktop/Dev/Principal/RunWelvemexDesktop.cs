@@ -23,7 +23,7 @@ internal partial class WelvemexDesktop : Window {
         if (SessionTurnRunning(session) || !SessionCapability(session, "canEnroll")) return;
         var budget = SessionBudgetFields(session);
         var managed = Choice(sessionMode) == "managed";
-        if (!managed || budget == null) { sessionMessage.Text = Localize("Enter valid supervision limits before starting.", "開始前に有効な管理上限を入力してください。"); return; }
+        if (budget == null) { sessionMessage.Text = Localize("Enter valid supervision limits before starting.", "開始前に有効な管理上限を入力してください。"); return; }
         if (managed) {
             var criteria = sessionCriteria.Text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(value => value.Trim()).Where(value => value != "").ToArray();
