@@ -12,7 +12,7 @@ using System.Windows.Threading;
 using WinNotifyIcon = System.Windows.Forms.NotifyIcon;
 using WinContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
 partial class WelvemexDesktop:Window{
- JavaScriptSerializer json=new JavaScriptSerializer{MaxJsonLength=8388608};
+ JavaScriptSerializer json=new JavaScriptSerializer{MaxJsonLength=DesktopStatusFrames.MaximumBytes};
  string root=AppDomain.CurrentDomain.BaseDirectory;
  ListBox tasks;
  RichTextBox body;
@@ -76,7 +76,7 @@ public WelvemexDesktop(string[] args){
  int index=Array.IndexOf(args,"--fixture");if(index>=0&&index+1<args.Length)fixture=json.Deserialize<Dictionary<string,object>>(File.ReadAllText(args[index+1]));
  index=Array.IndexOf(args,"--evidence");if(index>=0&&index+1<args.Length)evidence=args[index+1];
  Title=fixture==null?"WELVEMEX":"WELVEMEX Design Preview — not installed";Width=1040;Height=740;MinWidth=820;MinHeight=600;WindowStartupLocation=WindowStartupLocation.CenterScreen;
- FontFamily=new System.Windows.Media.FontFamily("Segoe UI");FontSize=13;
+ FontFamily=new System.Windows.Media.FontFamily("Segoe UI");FontSize=Typography.Control;
  using(Stream s=Assembly.GetExecutingAssembly().GetManifestResourceStream("workspace.xaml"))view=(Grid)XamlReader.Load(s);
  Content=view;Theme();SourceInitialized+=delegate{Theme();};
  SetResourceReference(Control.BackgroundProperty,"Background");SetResourceReference(Control.ForegroundProperty,"Ink");

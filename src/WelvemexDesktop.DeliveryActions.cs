@@ -86,7 +86,7 @@ internal partial class WelvemexDesktop : Window {
         if (actionDialog != null || actionSelection.Count == 0) return;
         var row = actionSelection; var association = Obj(Get(row, "actionAssociation")); var binding = Obj(Get(association, "binding"));
         actionDialogIdentity = DeliveryIdentity(row); actionDialogControls.Clear(); actionDialogEnabled.Clear();
-        actionDialog = new Window { Owner = this, Title = deadlineReview ? Localize("Review deadline", "期限を確認") : Localize("Linked Action", "関連する Action"), Width = 520, Height = 520, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = ResourceBrush("Background"), Foreground = ResourceBrush("Ink"), FontFamily = FontFamily, FontSize = 13 };
+        actionDialog = new Window { Owner = this, Title = deadlineReview ? Localize("Review deadline", "期限を確認") : Localize("Linked Action", "関連する Action"), Width = 520, Height = 520, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = ResourceBrush("Background"), Foreground = ResourceBrush("Ink"), FontFamily = FontFamily, FontSize = Typography.Control };
         var root = new StackPanel { Margin = new Thickness(24) };
         actionDialog.Content = new ScrollViewer { Content = root, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         actionDialogMessage = SettingText(root); actionDialogMessage.Text = actionAssociationLabel.Text;

@@ -68,7 +68,7 @@ internal partial class WelvemexDesktop : Window {
                 var group = SessionGroup(Obj(deliveryRuns[i]));
                 var listGroup = SessionListGroup(i);
                 if (listGroup != shownGroup) {
-                    var header = new TextBlock { Text = SessionGroupLabel(listGroup) + (listGroup <= 0 ? " · " + displayedSessionIndexes.Count(index => SessionListGroup(index) == listGroup) : ""), FontSize = 12, Margin = new Thickness(8, 8, 0, 0) };
+                    var header = new TextBlock { Text = SessionGroupLabel(listGroup) + (listGroup <= 0 ? " · " + displayedSessionIndexes.Count(index => SessionListGroup(index) == listGroup) : ""), FontSize = Typography.Metadata, Margin = new Thickness(8, 8, 0, 0) };
                     header.SetResourceReference(TextBlock.ForegroundProperty, listGroup == 0 ? "AttentionInk" : "Muted");
                     deliveryPicker.Items.Add(new ListBoxItem {
                         Content = header,
@@ -84,7 +84,7 @@ internal partial class WelvemexDesktop : Window {
                 var run = Obj(deliveryRuns[i]);
                 var runState = S(run, "state");
                 var content = new StackPanel();
-                content.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.Medium, FontSize = 13, TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = title });
+                content.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.Medium, FontSize = Typography.Control, TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = title });
                 var overview = Obj(deliveryRuns[i]);
                 var approvalPresent = Obj(Get(overview, "pendingApproval"));
                 var hasApproval = S(approvalPresent, "id") != "" && !(Get(approvalPresent, "denied") is bool && (bool)Get(approvalPresent, "denied"));
@@ -98,7 +98,7 @@ internal partial class WelvemexDesktop : Window {
                 var marker = new TextBlock { Text = "●", FontSize = 8, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
                 marker.SetResourceReference(TextBlock.ForegroundProperty, group == 0 ? "AttentionInk" : group == 1 ? "SuccessInk" : "Muted");
                 metadataRow.Children.Add(marker);
-                var metadata = new TextBlock { Text = ProviderLabel(S(session, "provider")) + " · " + status, FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis };
+                var metadata = new TextBlock { Text = ProviderLabel(S(session, "provider")) + " · " + status, FontSize = Typography.Metadata, TextTrimming = TextTrimming.CharacterEllipsis };
                 metadata.SetResourceReference(TextBlock.ForegroundProperty, group == 0 ? "AttentionInk" : "Muted");
                 metadataRow.Children.Add(metadata);
                 content.Children.Add(metadataRow);
@@ -198,10 +198,10 @@ internal partial class WelvemexDesktop : Window {
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(112) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             var kind = S(source, "source");
-            var label = new TextBlock { Text = kind == "user" ? Localize("Your request", "あなたの依頼") : kind == "tool" ? Localize("Observed result", "観測結果") : kind, FontSize = 12 };
+            var label = new TextBlock { Text = kind == "user" ? Localize("Your request", "あなたの依頼") : kind == "tool" ? Localize("Observed result", "観測結果") : kind, FontSize = Typography.Metadata };
             label.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
             row.Children.Add(label);
-            var value = new TextBlock { Text = text, FontSize = 13, TextWrapping = TextWrapping.Wrap };
+            var value = new TextBlock { Text = text, FontSize = Typography.Control, TextWrapping = TextWrapping.Wrap };
             value.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
             Grid.SetColumn(value, 1);
             row.Children.Add(value);
@@ -213,7 +213,7 @@ internal partial class WelvemexDesktop : Window {
             var panel = Find<StackPanel>(section.Name);
             panel.Children.Clear();
             foreach (var value in section.Values) {
-                var item = new TextBlock { Text = "• " + value, FontSize = 13, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
+                var item = new TextBlock { Text = "• " + value, FontSize = Typography.Control, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
                 item.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
                 panel.Children.Add(item);
             }

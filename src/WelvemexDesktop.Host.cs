@@ -142,7 +142,7 @@ internal partial class WelvemexDesktop : Window {
 
   private void StartStatusReader(Process process) {
     var reader = new Thread(() => {
-      var frames = new DesktopStatusFrames(8 * 1024 * 1024);
+      var frames = new DesktopStatusFrames(DesktopStatusFrames.MaximumBytes);
       var buffer = new byte[16384];
       Action<string> onLine = line => Dispatcher.BeginInvoke(new Action(() => {
         if (host == process) {
@@ -319,9 +319,9 @@ internal partial class WelvemexDesktop : Window {
       foreach (object row in items) {
         var task = Obj(row);
         var panel = new StackPanel();
-        panel.Children.Add(new TextBlock { Text = S(task, "label"), FontSize = 14, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = S(task, "label") });
+        panel.Children.Add(new TextBlock { Text = S(task, "label"), FontSize = Typography.Body, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = S(task, "label") });
         string taskState = S(task, "state");
-        var stateText = new TextBlock { Text = TaskSymbol(taskState) + "  " + TaskLabel(taskState), Margin = new Thickness(0, 8, 0, 0), FontSize = 12, FontWeight = FontWeights.SemiBold };
+        var stateText = new TextBlock { Text = TaskSymbol(taskState) + "  " + TaskLabel(taskState), Margin = new Thickness(0, 8, 0, 0), FontSize = Typography.Metadata, FontWeight = FontWeights.SemiBold };
         stateText.SetResourceReference(TextBlock.ForegroundProperty, TaskTone(taskState));
         panel.Children.Add(stateText);
         var item = new ListBoxItem { Content = panel, Tag = task };
@@ -442,6 +442,6 @@ internal partial class WelvemexDesktop : Window {
   }
 
   private FlowDocument Document() {
-    return new FlowDocument { FontFamily = FontFamily, FontSize = 14, PagePadding = new Thickness(0), LineHeight = 24 };
+    return new FlowDocument { FontFamily = FontFamily, FontSize = Typography.Body, PagePadding = new Thickness(0), LineHeight = 24 };
   }
 }

@@ -114,13 +114,13 @@ RenderDeliveryDetails(run, criteria, verification, approval, verified, total);
         return Char.ToUpper(words[0], CultureInfo.CurrentCulture) + words.Substring(1);
     }
 
-    private TextBlock DetailText(string value, double size = 14, bool muted = false, bool bold = false) {
+    private TextBlock DetailText(string value, double size = Typography.Body, bool muted = false, bool bold = false) {
         var text = new TextBlock { Text = value, FontSize = size, TextWrapping = TextWrapping.Wrap, FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal };
         text.SetResourceReference(TextBlock.ForegroundProperty, muted ? "Muted" : "Ink"); return text;
     }
 
     private void DetailHeading(StackPanel panel, string title) {
-        TextBlock heading = DetailText(title, 14, false, true);
+        TextBlock heading = DetailText(title, Typography.Body, false, true);
         heading.Margin = new Thickness(0, panel.Children.Count == 0 ? 0 : 24, 0, 8);
         panel.Children.Add(heading);
     }
@@ -136,7 +136,7 @@ RenderDeliveryDetails(run, criteria, verification, approval, verified, total);
         Grid row = new Grid { Margin = new Thickness(0, 0, 0, 8) };
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(112) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        TextBlock key = DetailText(label, 12, true); TextBlock detail = DetailText(value);
+        TextBlock key = DetailText(label, Typography.Metadata, true); TextBlock detail = DetailText(value);
         Grid.SetColumn(detail, 1); row.Children.Add(key); row.Children.Add(detail); panel.Children.Add(row);
     }
 
@@ -159,7 +159,7 @@ RenderDeliveryDetails(run, criteria, verification, approval, verified, total);
             Grid fact=new Grid{Width=280,Margin=new Thickness(0,0,8,8)};
             fact.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(112)});
             fact.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});
-            TextBlock key=DetailText(definition[1],12,true),value2=DetailText(value is bool ? ((bool)value ? Localize("Yes","はい") : Localize("No","いいえ")) : HumanLabel(Convert.ToString(value)));
+            TextBlock key=DetailText(definition[1],Typography.Metadata,true),value2=DetailText(value is bool ? ((bool)value ? Localize("Yes","はい") : Localize("No","いいえ")) : HumanLabel(Convert.ToString(value)));
             if (definition[0] == "risk" && S(assessment,"risk") == "high") { key.SetResourceReference(TextBlock.ForegroundProperty,"AttentionInk"); value2.SetResourceReference(TextBlock.ForegroundProperty,"AttentionInk"); }
             Grid.SetColumn(value2,1); fact.Children.Add(key);fact.Children.Add(value2);facts.Children.Add(fact);
         }
@@ -175,7 +175,7 @@ RenderDeliveryDetails(run, criteria, verification, approval, verified, total);
         StackPanel content=new StackPanel(); row.Child=content; panel.Children.Add(row);
         Dictionary<string,object> action=Obj(Get(option,"action"));
         string actionText = S(action, "summary"); if (actionText == "") actionText = DeliveryActionText(Get(option,"action"));
-        TextBlock actionLabel=DetailText(actionText,14,false,true);actionLabel.Margin=new Thickness(0,0,0,8);content.Children.Add(actionLabel);
+        TextBlock actionLabel=DetailText(actionText,Typography.Body,false,true);actionLabel.Margin=new Thickness(0,0,0,8);content.Children.Add(actionLabel);
         if (selected) DetailPair(content,Localize("Selection","選択"),Localize("Selected option","選択された案"));
         DetailPair(content,Localize("Action","操作"),HumanLabel(S(action,"kind"))); DetailPair(content,Localize("Scope","対象範囲"),S(action,"scope"));
         DetailAssessment(content,Get(option,"assessment"));
@@ -189,7 +189,7 @@ RenderDeliveryDetails(run, criteria, verification, approval, verified, total);
     private void DetailActivityEntry(StackPanel panel,string title,string action,string result,string reason){
         Border border=new Border{BorderThickness=new Thickness(0,0,0,1),Padding=new Thickness(0,0,0,8),Margin=new Thickness(0,0,0,8)};border.SetResourceReference(Border.BorderBrushProperty,"Line");
         StackPanel content=new StackPanel();border.Child=content;panel.Children.Add(border);
-        TextBlock heading=DetailText(title,14,false,true);heading.Margin=new Thickness(0,0,0,8);content.Children.Add(heading);
+        TextBlock heading=DetailText(title,Typography.Body,false,true);heading.Margin=new Thickness(0,0,0,8);content.Children.Add(heading);
         DetailPair(content,Localize("Action","操作"),action);DetailPair(content,Localize("Result","結果"),result);DetailPair(content,Localize("Reason","理由"),reason);
     }
 

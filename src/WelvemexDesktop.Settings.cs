@@ -8,7 +8,7 @@ internal partial class WelvemexDesktop : Window {
     // firstTab opens it at the first tab; otherwise at the tab last shown.
     private void ShowSettings(bool firstTab) {
         if (settings != null) { if (firstTab) settingsTabs.SelectedIndex = 0; settings.Activate(); RefreshSettings(); return; }
-        settings = new Window { Owner = this, Title = Localize("WELVEMEX settings", "WELVEMEX の設定"), Width = 560, Height = 560, WindowStartupLocation = WindowStartupLocation.CenterOwner, FontFamily = FontFamily, FontSize = 13, Resources = Resources };
+        settings = new Window { Owner = this, Title = Localize("WELVEMEX settings", "WELVEMEX の設定"), Width = 560, Height = 560, WindowStartupLocation = WindowStartupLocation.CenterOwner, FontFamily = FontFamily, FontSize = Typography.Control, Resources = Resources };
         settings.SetResourceReference(Control.BackgroundProperty, "Background"); settings.SetResourceReference(Control.ForegroundProperty, "Ink");
         settingsTabs = new TabControl { Margin = new Thickness(16), Resources = view.Resources };
         settingsTabs.SetResourceReference(Control.BackgroundProperty, "Surface"); settingsTabs.SetResourceReference(Control.BorderBrushProperty, "Line");

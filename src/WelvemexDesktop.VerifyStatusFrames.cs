@@ -26,11 +26,11 @@ internal partial class WelvemexDesktop : Window {
     } } };
     string producerLine = json.Serialize(producerValue);
     byte[] producerBytes = Encoding.UTF8.GetBytes(producerLine + "\n");
-    if (producerBytes.Length <= 131072 || producerBytes.Length >= 8388608) {
+    if (producerBytes.Length <= 131072 || producerBytes.Length >= DesktopStatusFrames.MaximumBytes) {
       throw new Exception("200-session frame fixture did not cross the old limit");
     }
     var received = new List<string>(); string valid = null;
-    var framer = new DesktopStatusFrames(8388608);
+    var framer = new DesktopStatusFrames(DesktopStatusFrames.MaximumBytes);
     for (int offset = 0; offset < producerBytes.Length; offset += 257) {
       int count = Math.Min(257, producerBytes.Length - offset);
       var chunk = new byte[count];

@@ -7,7 +7,7 @@ using Xunit;
 
 // The host's stdout decoded as StartStatusReader decodes it: an 8 MiB limit and reads of 16 KiB into one reused buffer.
 public class DesktopStatusFramesTests {
-  readonly DesktopStatusFrames frames = new DesktopStatusFrames(8 * 1024 * 1024);
+  readonly DesktopStatusFrames frames = new DesktopStatusFrames(DesktopStatusFrames.MaximumBytes);
   readonly List<string> received = new List<string>();
   int overflows;
 
@@ -46,7 +46,7 @@ public class DesktopStatusFramesTests {
 
   [Fact]
   public void OversizedFrameIsDroppedOnceAndTheNextFrameIsDecoded() {
-    Feed(Bytes(new string('x', 8 * 1024 * 1024 + 1) + "\n{\"ok\":true}\n"));
+    Feed(Bytes(new string('x', DesktopStatusFrames.MaximumBytes + 1) + "\n{\"ok\":true}\n"));
     Assert.Equal(1, overflows);
     Assert.Equal(new[] { "{\"ok\":true}" }, received);
   }
