@@ -39,9 +39,9 @@ using WpfSeparator = System.Windows.Controls.Separator;
 using WpfSlider = System.Windows.Controls.Slider;
 using WpfStackPanel = System.Windows.Controls.StackPanel;
 using WpfTextBox = System.Windows.Controls.TextBox;
-using WpfButtons = System.Windows.MessageBoxButton;
+using WpfMessageBoxButton = System.Windows.MessageBoxButton;
 using WpfImageSource = System.Windows.Media.ImageSource;
-using WpfImages = System.Windows.MessageBoxImage;
+using WpfMessageBoxImage = System.Windows.MessageBoxImage;
 using WpfPoint = System.Windows.Point;
 
 internal partial class WelvemexDesktop : Window {
@@ -198,15 +198,15 @@ internal partial class WelvemexDesktop : Window {
         }
         if(fixture!=null){
             if(action=="delivery_approve")
-                WpfMessageBox.Show(this,Localize("Sample data — this review cannot approve or dispatch an action.\n\n","サンプルデータ — この確認画面から操作の承認・実行はできません。\n\n")+ApprovalReviewText(approval),"WELVEMEX",WpfButtons.OK,WpfImages.Information);
+                WpfMessageBox.Show(this,Localize("Sample data — this review cannot approve or dispatch an action.\n\n","サンプルデータ — この確認画面から操作の承認・実行はできません。\n\n")+ApprovalReviewText(approval),"WELVEMEX",WpfMessageBoxButton.OK,WpfMessageBoxImage.Information);
             else if(action=="delivery_resume"&&S(Obj(Get(run,"approvedAction")),"id")!="")
-                WpfMessageBox.Show(this,Localize("Sample handoff only. No external action will run and no handoff will be recorded.","引き継ぎのプレビューです。外部操作は実行されず、引き継ぎも記録されません。"),"WELVEMEX",WpfButtons.OK,WpfImages.Information);
+                WpfMessageBox.Show(this,Localize("Sample handoff only. No external action will run and no handoff will be recorded.","引き継ぎのプレビューです。外部操作は実行されず、引き継ぎも記録されません。"),"WELVEMEX",WpfMessageBoxButton.OK,WpfMessageBoxImage.Information);
             return;
         }
         if(action=="delivery_approve"||action=="delivery_stop"){
             string body=action=="delivery_approve"?ApprovalReviewText(approval):S(run,"objective");
             string question=action=="delivery_approve"?Localize("Approve this exact action?","この操作を承認しますか？"):Localize("End supervision for this session?","この会話の管理を終了しますか？");
-            if(WpfMessageBox.Show(this,question+"\n\n"+body,"WELVEMEX",WpfButtons.YesNo,WpfImages.Question)!=WpfMessageBoxResult.Yes)return;
+            if(WpfMessageBox.Show(this,question+"\n\n"+body,"WELVEMEX",WpfMessageBoxButton.YesNo,WpfMessageBoxImage.Question)!=WpfMessageBoxResult.Yes)return;
         }
         var approved = Obj(Get(run, "approvedAction")); var approvedAction = Obj(Get(approved, "action"));
         bool handoff = action == "delivery_resume" && S(run, "state") == "recovery_required" && S(run, "provider") == "codex" && S(approved, "id") != "" && new[] { "external", "destructive", "scope_change" }.Contains(S(approvedAction, "kind"));
@@ -218,7 +218,7 @@ internal partial class WelvemexDesktop : Window {
     void VerifyDelivery() {
         int index=SelectedSessionIndex(); int criterion=deliveryCriterionPicker.SelectedIndex; if(index<0||index>=deliveryRuns.Length||criterion<0||criterion>=deliveryPendingManualCriteria.Count)return;
         var run=Obj(deliveryRuns[index]); if(S(run,"taskId")=="")return;
-        if(WpfMessageBox.Show(this,Localize("Mark this criterion verified?","この成功条件を検証済みにしますか？")+"\n\n"+Convert.ToString(deliveryCriterionPicker.SelectedItem),"WELVEMEX",WpfButtons.YesNo,WpfImages.Question)!=WpfMessageBoxResult.Yes)return;
+        if(WpfMessageBox.Show(this,Localize("Mark this criterion verified?","この成功条件を検証済みにしますか？")+"\n\n"+Convert.ToString(deliveryCriterionPicker.SelectedItem),"WELVEMEX",WpfMessageBoxButton.YesNo,WpfMessageBoxImage.Question)!=WpfMessageBoxResult.Yes)return;
         var fields=DeliveryFields(run);fields["criterionId"]=deliveryPendingManualCriteria[criterion];deliveryActionMessage.Text=Localize("Sending verification…","検証結果を送信中…");
         Send("delivery_verify",deliveryVerify,false,fields);
     }

@@ -16,7 +16,6 @@ internal partial class WelvemexDesktop : Window {
     ) {
         string state = S(run, "state");
         string phase = S(run, "phase");
-        string fallbackObjective = S(run, "objective");
         string approvalSummary = S(approval, "summary");
         string approvalScope = S(approval, "scope");
         Dictionary<string, object> understanding =

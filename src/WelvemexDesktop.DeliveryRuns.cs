@@ -85,12 +85,11 @@ internal partial class WelvemexDesktop : Window {
                 var runState = S(run, "state");
                 var content = new StackPanel();
                 content.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.Medium, FontSize = Typography.Control, TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = title });
-                var overview = Obj(deliveryRuns[i]);
-                var approvalPresent = Obj(Get(overview, "pendingApproval"));
-                var hasApproval = S(approvalPresent, "id") != "" && !(Get(approvalPresent, "denied") is bool && (bool)Get(approvalPresent, "denied"));
-                var approvedHandoff = ApprovedHandoffStatus(overview);
-                var status = SessionTurnRunning(session) ? Localize("Running", "実行中") : DependencyWaiting(overview) ? Localize("Waiting for dependency", "依存条件待ち")
-                    : approvedHandoff != "" ? approvedHandoff : group == 0 ? S(overview, "phase") == "needs_clarification" ? Localize("Answer needed", "回答待ち")
+                var approval = Obj(Get(run, "pendingApproval"));
+                var hasApproval = S(approval, "id") != "" && !(Get(approval, "denied") is bool && (bool)Get(approval, "denied"));
+                var approvedHandoff = ApprovedHandoffStatus(run);
+                var statusText = SessionTurnRunning(session) ? Localize("Running", "実行中") : DependencyWaiting(run) ? Localize("Waiting for dependency", "依存条件待ち")
+                    : approvedHandoff != "" ? approvedHandoff : group == 0 ? S(run, "phase") == "needs_clarification" ? Localize("Answer needed", "回答待ち")
                     : hasApproval ? Localize("Approval needed", "承認待ち") : runState == "verification_pending" ? Localize("Verification needed", "検証待ち")
                     : Localize("Needs attention", "確認が必要") : runState == "active" ? Localize("In progress", "進行中") : runState == "paused" ? Localize("Paused", "一時停止中")
                     : SessionModeLabel(session);
@@ -98,7 +97,7 @@ internal partial class WelvemexDesktop : Window {
                 var marker = new TextBlock { Text = "●", FontSize = 8, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
                 marker.SetResourceReference(TextBlock.ForegroundProperty, group == 0 ? "AttentionInk" : group == 1 ? "SuccessInk" : "Muted");
                 metadataRow.Children.Add(marker);
-                var metadata = new TextBlock { Text = ProviderLabel(S(session, "provider")) + " · " + status, FontSize = Typography.Metadata, TextTrimming = TextTrimming.CharacterEllipsis };
+                var metadata = new TextBlock { Text = ProviderLabel(S(session, "provider")) + " · " + statusText, FontSize = Typography.Metadata, TextTrimming = TextTrimming.CharacterEllipsis };
                 metadata.SetResourceReference(TextBlock.ForegroundProperty, group == 0 ? "AttentionInk" : "Muted");
                 metadataRow.Children.Add(metadata);
                 content.Children.Add(metadataRow);
@@ -107,7 +106,7 @@ internal partial class WelvemexDesktop : Window {
                     item.SetResourceReference(Control.BackgroundProperty, "AttentionBackground");
                     item.Resources["Selection"] = ResourceBrush("AttentionBackground");
                 }
-                System.Windows.Automation.AutomationProperties.SetName(item, title + ", " + status);
+                System.Windows.Automation.AutomationProperties.SetName(item, title + ", " + statusText);
                 deliveryPicker.Items.Add(item);
             }
             var selectedPosition = displayedSessionIndexes.FindIndex(i => DeliveryIdentity(Obj(deliveryRuns[i])) == previousIdentity);

@@ -14,9 +14,9 @@ internal partial class WelvemexDesktop : Window {
     void OnActionDialogClicked(object sender, RoutedEventArgs e) { ShowActionDialog(false); }
     void OnConfirmActionDialogClicked(object sender, RoutedEventArgs e) { ShowActionDialog(true); }
     void OnDeliveryRunsFilterChanged(object sender, TextChangedEventArgs e) { RenderDeliveryRuns(Rows(Get(Obj(Get(status, "deliveryHooks")), "runs"))); }
-    void OnHomeOpenClicked(object sender, RoutedEventArgs e) { ShowHomePage(true); }
-    void OnHomeHideClicked(object sender, RoutedEventArgs e) { ShowHomePage(false); }
-    void OnSettingsHideClicked(object sender, RoutedEventArgs e) { ShowSettings(false); }
+    void OnSessionsPageClicked(object sender, RoutedEventArgs e) { ShowHomePage(true); }
+    void OnTasksPageClicked(object sender, RoutedEventArgs e) { ShowHomePage(false); }
+    void OnOpenSettingsClicked(object sender, RoutedEventArgs e) { ShowSettings(false); }
     void OnRefreshClicked(object sender, RoutedEventArgs e) { Send("refresh", deliveryStart, false, null); }
     void OnDeliveryRunSelectionChanged(object sender, SelectionChangedEventArgs e) { if (!refreshingDelivery) { deliveryActionMessage.Text = ""; RenderSelectedDeliveryRun(); } }
     void OnDeliveryPolicySelectionChanged(object sender, SelectionChangedEventArgs e) { if (!refreshingPolicy) RenderSelectedDeliveryRun(); }
@@ -30,10 +30,10 @@ internal partial class WelvemexDesktop : Window {
     void OnRejectDeliveryClicked(object sender, RoutedEventArgs e) { DeliveryAction("delivery_reject", deliveryReject, true); }
     void OnStopDeliveryClicked(object sender, RoutedEventArgs e) { DeliveryAction("delivery_stop", deliveryStop, false); }
     void OnOpenWebClicked(object sender, RoutedEventArgs e) { Open(web); }
-    void OnSettingsCloseClicked(object sender, RoutedEventArgs e) { ShowSettings(false); }
+    void OnConnectionClicked(object sender, RoutedEventArgs e) { ShowSettings(false); }
     void OnTaskSelectionChanged(object sender, SelectionChangedEventArgs e) { if (!rendering) SelectTask(); }
     void OnRevealFromTray(object sender, EventArgs e) { Reveal(); }
-    void OnSettingsMenuHidden(object sender, EventArgs e) { ShowSettings(false); }
+    void OnSettingsFromMenu(object sender, EventArgs e) { ShowSettings(false); }
     void OnQuitRequested(object sender, EventArgs e) { Quit(); }
     void OnRevealFromMenu(object sender, EventArgs e) { Reveal(); }
     void OnClosingToTray(object sender, System.ComponentModel.CancelEventArgs e) { if (!exiting) { e.Cancel = true; Hide(); } }

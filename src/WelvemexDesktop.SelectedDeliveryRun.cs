@@ -92,7 +92,7 @@ RenderDeliveryDetails(run, criteria, verification, approval, verified, total);
         bool claudeManualRecovery=state=="recovery_required"&&S(run,"provider")=="claude"&&new[]{"live_hook","manual_recovery"}.Contains(S(run,"capability"));
         // Keep the disabled native capability from leaving a dead Resume button over
         // the attention action which opens Codex with the exact handoff.
-        deliveryResume.IsEnabled = (writable || (fixture != null && codexResumeUnavailable != false)) && !sessionRunning && !waitingOnDependency && !recoveryResumeUnavailable && !claudeManualRecovery && Get(run, "canResume") is bool && (bool)Get(run, "canResume") && !pending.Values.Contains(deliveryResume);
+        deliveryResume.IsEnabled = (writable || (fixture != null && codexResumeUnavailable)) && !sessionRunning && !waitingOnDependency && !recoveryResumeUnavailable && !claudeManualRecovery && Get(run, "canResume") is bool && (bool)Get(run, "canResume") && !pending.Values.Contains(deliveryResume);
         deliveryResume.Content=codexResumeUnavailable?(fixture!=null?Localize("Preview handoff","引き継ぎをプレビュー"):Localize("Continue in Codex","Codex で続行")):Localize("Resume","再開");
         deliveryReplan.IsEnabled = writable && Get(run, "canReplan") is bool && (bool)Get(run, "canReplan") && !pending.Values.Contains(deliveryReplan); deliveryReplan.Visibility = deliveryReplan.IsEnabled ? Visibility.Visible : Visibility.Collapsed;
         bool hasApproval = !terminal && S(run, "phase") != "understanding" && S(run, "phase") != "needs_clarification" && Get(run, "canApprove") is bool && (bool)Get(run, "canApprove") && S(approval, "id") != "" && !(Get(approval, "denied") is bool && (bool)Get(approval, "denied"));
@@ -159,9 +159,9 @@ RenderDeliveryDetails(run, criteria, verification, approval, verified, total);
             Grid fact=new Grid{Width=280,Margin=new Thickness(0,0,8,8)};
             fact.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(112)});
             fact.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});
-            TextBlock key=DetailText(definition[1],Typography.Metadata,true),value2=DetailText(value is bool ? ((bool)value ? Localize("Yes","はい") : Localize("No","いいえ")) : HumanLabel(Convert.ToString(value)));
-            if (definition[0] == "risk" && S(assessment,"risk") == "high") { key.SetResourceReference(TextBlock.ForegroundProperty,"AttentionInk"); value2.SetResourceReference(TextBlock.ForegroundProperty,"AttentionInk"); }
-            Grid.SetColumn(value2,1); fact.Children.Add(key);fact.Children.Add(value2);facts.Children.Add(fact);
+            TextBlock key=DetailText(definition[1],Typography.Metadata,true),detail=DetailText(value is bool ? ((bool)value ? Localize("Yes","はい") : Localize("No","いいえ")) : HumanLabel(Convert.ToString(value)));
+            if (definition[0] == "risk" && S(assessment,"risk") == "high") { key.SetResourceReference(TextBlock.ForegroundProperty,"AttentionInk"); detail.SetResourceReference(TextBlock.ForegroundProperty,"AttentionInk"); }
+            Grid.SetColumn(detail,1); fact.Children.Add(key);fact.Children.Add(detail);facts.Children.Add(fact);
         }
     }
 
